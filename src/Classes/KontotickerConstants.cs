@@ -1,4 +1,3 @@
-using Rendazo.Kontoticker.Resources;
 using Rendazo.MeinGeld.Services.LicenseAccess;
 
 namespace Rendazo.Kontoticker.Classes

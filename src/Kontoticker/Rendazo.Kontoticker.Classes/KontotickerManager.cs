@@ -147,7 +147,7 @@ namespace Rendazo.Kontoticker.Classes
                 return false;
             }
 
-            if (Utils.Utils.CompareProgramVersions(OwnCommunicationInfo.ProcessInfo.ProgrammVersion, partnerInfo.ProcessInfo.ProgrammVersion) != 0)
+            if (Utils.Classes.Utils.CompareProgramVersions(OwnCommunicationInfo.ProcessInfo.ProgrammVersion, partnerInfo.ProcessInfo.ProgrammVersion) != 0)
             {
                 return false;
             }
@@ -262,7 +262,7 @@ namespace Rendazo.Kontoticker.Classes
                 int toHandle;
                 int resultCode;
                 string resultText;
-                UIntPtr result = WindowMessages.SendMessage(
+                UIntPtr result = Utils.Classes.WindowMessages.SendMessage(
                     windowHandle,
                     "KontoTicker communicationmessages",
                     new UIntPtr((uint)command),

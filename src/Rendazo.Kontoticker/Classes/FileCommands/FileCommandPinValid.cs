@@ -1,5 +1,4 @@
 using System.Linq;
-using Rendazo.BankingAdapter;
 using Rendazo.Kontoticker.Interfaces;
 
 namespace Rendazo.Kontoticker.Classes.FileCommands

@@ -9,7 +9,6 @@ using Rendazo.MeinGeld.Services.Hinweise;
 using Rendazo.MeinGeld.Services.LetsTradeInterface;
 using Rendazo.MeinGeld.Services.LicenseAccess;
 using Rendazo.UI.Controls;
-using LT5Banking.Exception;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

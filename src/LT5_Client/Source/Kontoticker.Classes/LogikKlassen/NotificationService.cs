@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Threading;
 using Rendazo.Banking.Adapter.Interfaces;
 using Rendazo.Kontoticker.Classes.Data;
-using Rendazo.Kontoticker.Classes.ExtendedEventArgs;
 using Rendazo.Kontoticker.Classes.Services;
 using Rendazo.Kontoticker.Interfaces;
 using Rendazo.MeinGeld.Services.Base;

@@ -38,7 +38,7 @@ namespace Rendazo.Kontoticker.Classes
         public static bool IsWindowVisible(string windowName)
         {
           Boolean result = false;
-          Helper.RegisteredInstances.Resolve<ISwitchThread>().ExecuteSync (()=>IsWindowVisible(windowName, out result));
+          MeinGeld.Services.Base.Helper.RegisteredInstances.Resolve<ISwitchThread>().ExecuteSync (()=>IsWindowVisible(windowName, out result));
           return result;
         }
 
