@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Rendazo.Kontoticker.Classes;
 using Rendazo.Kontoticker.Classes.Data;
@@ -60,11 +60,13 @@ namespace Rendazo.Kontoticker.Tests
         {
             var start = Start;
             var leaves = Leaves;
+            var communicationFile = KontoTickerFilesUtils.MakeFileName("__KT", "$$$");
+            Assert.True(File.Exists(communicationFile));
 
             ReceiveFromMg(CommandsForCommunication.KtStop);
 
             Assert.Equal(leaves + 1, Leaves);
-            Assert.Null(KontotickerManager.Instance.GetPartnerCommunicationInfo());
+            Assert.False(File.Exists(communicationFile));
         }
 
         [Fact]

@@ -67,13 +67,20 @@ namespace Rendazo.Kontoticker.Classes.Services
         {
             if (_einstellungen.UseSmtpServer)
             {
-                using (var client = new SmtpClient(_einstellungen.SmtpServer, _einstellungen.SmtpPort))
+                try
                 {
-                    if (!string.IsNullOrEmpty(_einstellungen.SmtpUsername))
+                    using (var client = new SmtpClient(_einstellungen.SmtpServer, _einstellungen.SmtpPort))
                     {
-                        client.Credentials = new NetworkCredential(_einstellungen.SmtpUsername, _einstellungen.SmtpPassword);
+                        if (!string.IsNullOrEmpty(_einstellungen.SmtpUsername))
+                        {
+                            client.Credentials = new NetworkCredential(_einstellungen.SmtpUsername, _einstellungen.SmtpPassword);
+                        }
+                        client.Send(_einstellungen.EmailAdresse, _einstellungen.EmailAdresse, subject, body);
                     }
-                    client.Send(_einstellungen.EmailAdresse, _einstellungen.EmailAdresse, subject, body);
+                }
+                catch (Exception ex)
+                {
+                    KontotickerLogging.Log(ex);
                 }
                 return;
             }

@@ -24,7 +24,7 @@ namespace Rendazo.Kontoticker.Classes
         {
             string filePath = KontoTickerFilesUtils.MakeFileName(isKontoticker ? MeinGeldCommFileName : KontoTickerCommFileName, "$$$");
             //versuchen übergebliebene temporäre Dateien zu löschen
-            try { File.Delete(filePath); } catch { }
+            try { new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose).Dispose(); } catch { }
 
             int retries = MaxNumberOfReadRetries;
             bool processed = false;

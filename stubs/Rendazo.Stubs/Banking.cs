@@ -1,8 +1,9 @@
 // Stand-in for the bank access (Rendazo.Banking.Adapter, LT5Banking, Rendazo.MeinGeld.LetsTrade): the bank is a
 // server that can't be had, so the adapter answers from a bank file that a person writes,
 // <MeinGeld application data>/Bank/<BLZ>_<Kontonummer>.csv, a line a booking "yyyy-MM-dd;Betrag;Name;Verwendungszweck"
-// (amount with a decimal point), a line starting with * not yet booked. The starting point tells how many booked
-// lines were delivered and changes only when the file does. Contact blobs are "ContactId;timestamp".
+// (amount with a decimal point), a line starting with * not yet booked. Every answer holds all bookings: those
+// delivered before (the starting point counts them; it changes only when the file does) to be upserted, the others
+// to be added. Contact blobs are "ContactId;timestamp".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -281,13 +282,13 @@ namespace Rendazo.Banking.Adapter
             var lines = File.ReadAllLines(file).Where(l => l.Trim().Length > 0).ToList();
             var booked = lines.Where(l => !l.StartsWith("*")).ToList();
             int.TryParse((startingPoint ?? string.Empty).Split(':')[0], out var delivered);
-            var newBookings = booked.Select((l, i) => Parse(l, Hash(i + ":" + l), BookingAction.Add, now)).Skip(delivered).ToList();
+            var bookings = booked.Select((l, i) => Parse(l, Hash(i + ":" + l), i < delivered ? BookingAction.Upsert : BookingAction.Add, now)).ToList();
             return new MovementResponse
             {
                 Status = BankingResponseResult.Success,
                 NewStartingPoint = booked.Count + ":" + Hash(string.Join("\n", lines)),
                 ClosingBalance = new Balance { Amount = booked.Sum(l => Parse(l, null, BookingAction.Add, now).Amount), Timestamp = now },
-                BookedBookings = newBookings,
+                BookedBookings = bookings,
                 NonBookedBookings = lines.Where(l => l.StartsWith("*")).Select(l => Parse(l.Substring(1), Hash(l), BookingAction.Upsert, now)).ToList(),
                 Text = string.Join(Environment.NewLine, lines)
             };

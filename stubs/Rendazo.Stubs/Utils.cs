@@ -363,9 +363,36 @@ namespace Rendazo.Utils.Classes
             _dispatcher = dispatcher;
         }
 
-        public void Execute(Action action) => _dispatcher.BeginInvoke(action);
+        public void Execute(Action action) => _dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
 
-        public void ExecuteSync(Action action) => _dispatcher.Invoke(action);
+        /// <summary>Waits for the action; an exception in it comes back to the caller.</summary>
+        public void ExecuteSync(Action action)
+        {
+            if (_dispatcher.CheckAccess())
+            {
+                action();
+                return;
+            }
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+                done.Set();
+            }));
+            done.Wait();
+            if (error != null)
+            {
+                throw error;
+            }
+        }
     }
 
     /// <summary>A window message as the window hook of the start hands it on.</summary>
