@@ -445,7 +445,7 @@ namespace Rendazo.Kontoticker.Classes.Data
                         data.Deserialize(reader, 0);
                         stream = null;
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!(ex is InvalidVersionException))
                     {
                         throw new FileCorruptException(ex.Message);
                     }
