@@ -33,8 +33,9 @@ namespace Rendazo.Kontoticker.Tests
         /// <summary>Hands a window message from MeinGeld on as the window hook of the App does, and works off the queue.</summary>
         public static void ReceiveFromMg(CommandsForCommunication command)
         {
+            var start = Start;
             WindowMessageCommands.ReceiveMessageCommand.Execute(new WindowMessageParams(1u, KontotickerConstants.WindowMessages, new IntPtr((int)command), new IntPtr((int)DirectionForCommunication.FromMgToKontoticker)));
-            Start.ProcessWindowMessages();
+            start.ProcessWindowMessages();
         }
 
         public static KontoTickerKonto Konto(string kontonummer, string kontaktId = "K1")
@@ -61,6 +62,7 @@ namespace Rendazo.Kontoticker.Tests
             var start = Start;
             var leaves = Leaves;
             var communicationFile = KontoTickerFilesUtils.MakeFileName("__KT", "$$$");
+            KontotickerManager.Instance.ActiveWindowHandle = 4711;
             Assert.True(File.Exists(communicationFile));
 
             ReceiveFromMg(CommandsForCommunication.KtStop);
