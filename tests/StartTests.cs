@@ -83,6 +83,34 @@ namespace Rendazo.Kontoticker.Tests
             Assert.Empty(KontotickerManager.Instance.WindowMessageQueue);
         }
 
+        [Fact]
+        public void TheDataFileIsOpenedWithThePasswordOrRestoredFromTheBackup()
+        {
+            var start = Start;
+            var dataFile = KontoTickerFilesUtils.MakeFileName(KontotickerStart.DataFileName, KontotickerPersistentData.ExtEncrypted);
+            for (var i = 0; i < 2; i++)
+            {
+                using (var file = new KontotickerPersistentData(KontotickerStart.DataFileName, "kt_mutex_" + Titel, 10, 10))
+                {
+                    KontoTickerData.Instance.TechDb = "Stand " + i;
+                    file.SaveData(KontoTickerData.Instance, "geheim");
+                }
+            }
+            KontoTickerData.DropInstance();
+            Passwords.Answer = "geheim";
+
+            Assert.True(start.Start(4711));
+            Assert.Equal("Stand 1", KontoTickerData.Instance.TechDb);
+
+            File.WriteAllText(dataFile, "kaputt");
+            KontoTickerData.DropInstance();
+            Assert.True(start.Start(4711));
+            Assert.Equal("Stand 0", KontoTickerData.Instance.TechDb);
+            Assert.Contains("Die Daten waren beschädigt und wurden aus der Sicherung wiederhergestellt.", Log);
+            Assert.True(File.Exists(dataFile));
+            Passwords.Answer = null;
+        }
+
         [Theory]
         [InlineData("--FromMg", true, false, false)]
         [InlineData("-m", true, false, false)]

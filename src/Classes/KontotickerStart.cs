@@ -8,6 +8,7 @@ using Rendazo.Kontoticker.Classes.FileCommands;
 using Rendazo.Kontoticker.Classes.Services;
 using Rendazo.Kontoticker.Interfaces;
 using Rendazo.MeinGeld.Services.Base;
+using Rendazo.MeinGeld.Services.Base.Consts;
 using Rendazo.MeinGeld.Services.Base.Helper;
 using Rendazo.Services.KontotickerWrapper.Umsatzabfrage;
 using Rendazo.UI.Controls;
@@ -29,7 +30,7 @@ namespace Rendazo.Kontoticker.Classes
         private readonly BubbleMessageProvider _bubbleMessageProvider = new BubbleMessageProvider(Titel);
         private KontotickerPersistentData _persistentData;
         private UmsatzabfrageTriggerCommand _umsatzabfrage;
-        private string _password = string.Empty;
+        private string _password = CommonConsts.PrivatePassword;
 
         public KontotickerStart(ISwitchThread switchThread, IPasswordProvider passwordProvider, Action leave)
         {
@@ -91,11 +92,12 @@ namespace Rendazo.Kontoticker.Classes
                     case FileOpenResult.NotFound:
                         return true;
                     case FileOpenResult.PasswordMissing:
-                        _password = _passwordProvider.QueryPassword(false);
-                        if (_password == null)
+                        var password = _passwordProvider.QueryPassword(false);
+                        if (password == null)
                         {
                             return false;
                         }
+                        _password = FilePassword(password);
                         break;
                     case FileOpenResult.InvalidVersion:
                         _bubbleMessageProvider.SendMessage("Die Daten wurden mit einer neueren Programmversion gespeichert und können nicht gelesen werden.", BalloonIcon.Error);
@@ -114,6 +116,14 @@ namespace Rendazo.Kontoticker.Classes
                         return true;
                 }
             }
+        }
+
+        /// <summary>
+        /// Ohne Kennwort wird die Datei mit dem festen Kennwort verschlüsselt.
+        /// </summary>
+        private static string FilePassword(string password)
+        {
+            return string.IsNullOrEmpty(password) ? CommonConsts.PrivatePassword : password;
         }
 
         private void SaveData()
@@ -162,7 +172,7 @@ namespace Rendazo.Kontoticker.Classes
             kennwort.SetPlain(password);
             kennwort.KennwortNutzen = !string.IsNullOrEmpty(password);
             kennwort.VonMeinGeldUebernommen = false;
-            _password = password;
+            _password = FilePassword(password);
             KontoTickerData.Instance.UpdateKennwort(kennwort);
         }
 
