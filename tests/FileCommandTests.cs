@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Rendazo.Banking.Adapter;
 using Rendazo.Kontoticker.Classes;
 using Rendazo.Kontoticker.Classes.Data;
@@ -33,7 +32,7 @@ namespace Rendazo.Kontoticker.Tests
             kennwort.SetPlain("mg-geheim");
             var inaktiv = Konto("456");
             inaktiv.IsActive = false;
-            var balloons = Log.Split('\n').Count(l => l.Contains("Das Kennwort der Datenbank wurde als Kennwort für die Anzeige übernommen!"));
+            var balloons = LogCount("Das Kennwort der Datenbank wurde als Kennwort für die Anzeige übernommen!");
 
             Receive(CommandsForFileCommunication.AccountDataHasChanged, Konto("123"), inaktiv, Kontakt("K1"), kennwort);
 
@@ -42,7 +41,7 @@ namespace Rendazo.Kontoticker.Tests
             var ktKennwort = KontoTickerData.Instance.GetKennwortClone();
             Assert.True(ktKennwort.VerifyPlain("mg-geheim"));
             Assert.True(ktKennwort.VonMeinGeldUebernommen);
-            Assert.Equal(balloons + 1, Log.Split('\n').Count(l => l.Contains("Das Kennwort der Datenbank wurde als Kennwort für die Anzeige übernommen!")));
+            Assert.Equal(balloons + 1, LogCount("Das Kennwort der Datenbank wurde als Kennwort für die Anzeige übernommen!"));
 
             var umbenannt = Konto("123");
             umbenannt.Kontoname = "Haushalt";
@@ -118,20 +117,9 @@ namespace Rendazo.Kontoticker.Tests
             KontoTickerData.Instance.AddKonto(Konto("789"));
             Directory.CreateDirectory(FileBankingAdapter.Folder);
             File.WriteAllText(Path.Combine(FileBankingAdapter.Folder, "10010010_789.csv"), "2026-12-01;42.00;Arbeitgeber;Gehalt\n");
-            var done = new ManualResetEventSlim();
-            EventHandler<BusyEventArgs> busyChanged = (s, e) =>
-            {
-                if (!e.IsBusy)
-                {
-                    done.Set();
-                }
-            };
-            SchedulerService.Instance.IsBusyChanged += busyChanged;
 
-            Receive(CommandsForFileCommunication.GetTransactions, Konto("789"));
+            RunRound(() => Receive(CommandsForFileCommunication.GetTransactions, Konto("789")));
 
-            Assert.True(done.Wait(20000));
-            SchedulerService.Instance.IsBusyChanged -= busyChanged;
             Assert.Equal(42m, KtKonto("789").Buchungen.Single().Betrag);
         }
     }

@@ -102,24 +102,23 @@ namespace Rendazo.Kontoticker.Tests
         [Fact]
         public void MissingAndDisabledPinsAreAnnounced()
         {
-            Func<string, int> count = text => Log.Split('\n').Count(l => l.Contains(text));
-            var fehlen = count("Bitte tragen Sie fehlende PINs");
-            var gesperrt = count("Bitte entsperren Sie PINs auf");
-            var beides = count("Bitte entsperren Sie PINs und tragen fehlende PINs");
+            var fehlen = LogCount("Bitte tragen Sie fehlende PINs");
+            var gesperrt = LogCount("Bitte entsperren Sie PINs auf");
+            var beides = LogCount("Bitte entsperren Sie PINs und tragen fehlende PINs");
             KontoTickerData.Instance.AddKontakt(new KontoTickerKontakt { KontaktId = "K1", Pin = "pin" });
             Assert.True(CheckPin.CheckPins());
 
             KontoTickerData.Instance.AddKontakt(new KontoTickerKontakt { KontaktId = "K2", Pin = "pin", PinDisabled = true });
             Assert.False(CheckPin.CheckPins());
-            Assert.Equal(gesperrt + 1, count("Bitte entsperren Sie PINs auf"));
+            Assert.Equal(gesperrt + 1, LogCount("Bitte entsperren Sie PINs auf"));
 
             KontoTickerData.Instance.AddKontakt(new KontoTickerKontakt { KontaktId = "K3" });
             Assert.False(CheckPin.CheckPins());
-            Assert.Equal(beides + 1, count("Bitte entsperren Sie PINs und tragen fehlende PINs"));
+            Assert.Equal(beides + 1, LogCount("Bitte entsperren Sie PINs und tragen fehlende PINs"));
 
             KontoTickerData.Instance.RemoveKontakt(new KontoTickerKontakt { KontaktId = "K2" });
             Assert.False(CheckPin.CheckPins());
-            Assert.Equal(fehlen + 1, count("Bitte tragen Sie fehlende PINs"));
+            Assert.Equal(fehlen + 1, LogCount("Bitte tragen Sie fehlende PINs"));
         }
 
         [Fact]

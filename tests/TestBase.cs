@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using Rendazo.Kontoticker.Classes;
@@ -61,6 +62,26 @@ namespace Rendazo.Kontoticker.Tests
         }
 
         protected static string Log => File.Exists(DefaultLogging.LogFile) ? File.ReadAllText(DefaultLogging.LogFile) : string.Empty;
+
+        /// <summary>How many log lines hold the text, e.g. a balloon's.</summary>
+        protected static int LogCount(string text) => Log.Split('\n').Count(l => l.Contains(text));
+
+        /// <summary>Starts a round of the Umsatzabfrage and waits for its end.</summary>
+        protected static void RunRound(Action start)
+        {
+            var done = new ManualResetEventSlim();
+            EventHandler<BusyEventArgs> busyChanged = (s, e) =>
+            {
+                if (!e.IsBusy)
+                {
+                    done.Set();
+                }
+            };
+            SchedulerService.Instance.IsBusyChanged += busyChanged;
+            start();
+            Assert.True(done.Wait(20000));
+            SchedulerService.Instance.IsBusyChanged -= busyChanged;
+        }
 
         protected static void WaitFor(Func<bool> condition, int seconds = 20)
         {

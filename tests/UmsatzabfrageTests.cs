@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using LT5Banking;
 using LT5Banking.Response;
@@ -42,34 +41,18 @@ namespace Rendazo.Kontoticker.Tests
 
         private static IKontoTickerKonto Konto => KontoTickerData.Instance.GetKontenClone(true).Single();
 
-        private static int Count(string text) => Regex.Matches(Log, Regex.Escape(text)).Count;
-
         private static string[] Mails => Directory.Exists(MailAddOn.Folder) ? Directory.GetFiles(MailAddOn.Folder).OrderBy(f => f).ToArray() : new string[0];
 
         /// <summary>Queries all accounts now, as the button in the window does, and waits for the round to end.</summary>
-        private static void QueryAll()
-        {
-            var done = new ManualResetEventSlim();
-            EventHandler<BusyEventArgs> busyChanged = (s, e) =>
-            {
-                if (!e.IsBusy)
-                {
-                    done.Set();
-                }
-            };
-            SchedulerService.Instance.IsBusyChanged += busyChanged;
-            KontenCommands.QueryAllAccountsCommand.Execute(null);
-            Assert.True(done.Wait(20000));
-            SchedulerService.Instance.IsBusyChanged -= busyChanged;
-        }
+        private static void QueryAll() => RunRound(() => KontenCommands.QueryAllAccountsCommand.Execute(null));
 
         [Fact]
         public void NewBookingsAreStoredAndAnnounced()
         {
             AddKonto("pin");
             WriteBankFile("2026-12-01;100.00;Arbeitgeber;Gehalt", "2026-12-02;-20.50;Bäcker;Brötchen", "*2026-12-09;-5.00;Kiosk;Zeitung");
-            var balloons = Count(UmsatzabfrageTriggerCommand.BubbleNeueDaten);
-            var licence = Count("Es konnte keine gültige Produktlizenz gefunden werden");
+            var balloons = LogCount(UmsatzabfrageTriggerCommand.BubbleNeueDaten);
+            var licence = LogCount("Es konnte keine gültige Produktlizenz gefunden werden");
 
             QueryAll();
 
@@ -83,21 +66,21 @@ namespace Rendazo.Kontoticker.Tests
             Assert.Equal(DateTime.Today, konto.LetzteAktualisierungAm.Date);
             Assert.StartsWith("2:", konto.Blob);
             Assert.Single(konto.LtResponseList);
-            Assert.Equal(balloons + 1, Count(UmsatzabfrageTriggerCommand.BubbleNeueDaten));
-            Assert.Equal(licence + 1, Count("Es konnte keine gültige Produktlizenz gefunden werden"));
+            Assert.Equal(balloons + 1, LogCount(UmsatzabfrageTriggerCommand.BubbleNeueDaten));
+            Assert.Equal(licence + 1, LogCount("Es konnte keine gültige Produktlizenz gefunden werden"));
 
             QueryAll();
 
             Assert.Equal(3, Konto.Buchungen.Count);
             Assert.Single(Konto.LtResponseList);
-            Assert.Equal(balloons + 1, Count(UmsatzabfrageTriggerCommand.BubbleNeueDaten));
+            Assert.Equal(balloons + 1, LogCount(UmsatzabfrageTriggerCommand.BubbleNeueDaten));
 
             File.AppendAllText(Path.Combine(FileBankingAdapter.Folder, BankFileName), "2026-12-10;-7.25;Tankstelle;Benzin\n");
             QueryAll();
 
             Assert.Equal(new[] { 100m, -20.5m, -7.25m, -5m }, Konto.Buchungen.Select(b => b.Betrag));
             Assert.Equal(72.25m, Konto.Endsaldo);
-            Assert.Equal(balloons + 2, Count(UmsatzabfrageTriggerCommand.BubbleNeueDaten));
+            Assert.Equal(balloons + 2, LogCount(UmsatzabfrageTriggerCommand.BubbleNeueDaten));
         }
 
         [Fact]
@@ -105,13 +88,13 @@ namespace Rendazo.Kontoticker.Tests
         {
             AddKonto(string.Empty);
             WriteBankFile("2026-12-01;100.00;Arbeitgeber;Gehalt");
-            var balloons = Count("Für das Konto \"Konto 123\" ist eine Pin-Eingabe erforderlich");
+            var balloons = LogCount("Für das Konto \"Konto 123\" ist eine Pin-Eingabe erforderlich");
 
             QueryAll();
 
             Assert.Empty(Konto.Buchungen);
             Assert.False(Konto.Kontakt.PinDisabled);
-            Assert.Equal(balloons + 1, Count("Für das Konto \"Konto 123\" ist eine Pin-Eingabe erforderlich"));
+            Assert.Equal(balloons + 1, LogCount("Für das Konto \"Konto 123\" ist eine Pin-Eingabe erforderlich"));
         }
 
         [Fact]
@@ -212,8 +195,8 @@ namespace Rendazo.Kontoticker.Tests
             var mgSide = new DirectCommunications();
             mgSide.WriteCommunicationsFile(false, mg);
             MeinGeldKonstanten.KtSpecLog = true;
-            var sent = Count("SendMessage: command GetTransactionsDone");
-            var licence = Count("Es konnte keine gültige Produktlizenz gefunden werden");
+            var sent = LogCount("SendMessage: command GetTransactionsDone");
+            var licence = LogCount("Es konnte keine gültige Produktlizenz gefunden werden");
             try
             {
                 QueryAll();
@@ -225,8 +208,8 @@ namespace Rendazo.Kontoticker.Tests
                 mgSide.Dispose();
             }
 
-            Assert.Equal(sent + 1, Count("SendMessage: command GetTransactionsDone"));
-            Assert.Equal(licence, Count("Es konnte keine gültige Produktlizenz gefunden werden"));
+            Assert.Equal(sent + 1, LogCount("SendMessage: command GetTransactionsDone"));
+            Assert.Equal(licence, LogCount("Es konnte keine gültige Produktlizenz gefunden werden"));
         }
 
         private class WrongPin : IUmsatzabfrage, IMovementResponse
