@@ -14,7 +14,7 @@ namespace Rendazo.Kontoticker.Tests
     /// <summary>MeinGeld's side of the communication, in the same process as the Kontoticker's.</summary>
     public class MeinGeldSideTests : TestBase
     {
-        private static readonly string KtFile = KontoTickerFilesUtils.MakeFileName("__KT", "$$$");
+        private static string KtFile => KontoTickerFilesUtils.MakeFileName("__KT", "$$$");
 
         /// <summary>Writes the Kontoticker's communication file for another process and holds it open as the Kontoticker does.</summary>
         private static FileStream WriteKtFile(string name, int id, string filePath, long windowHandle)

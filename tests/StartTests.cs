@@ -15,7 +15,7 @@ namespace Rendazo.Kontoticker.Tests
     public class StartTests : TestBase
     {
         /// <summary>Writes a message file as MeinGeld writes it.</summary>
-        public static void WriteMgFile(CommandsForFileCommunication command, params ISerializableData[] items)
+        internal static void WriteMgFile(CommandsForFileCommunication command, params ISerializableData[] items)
         {
             var nachricht = new MeinGeldNachricht { Nachricht = (int)command };
             foreach (var item in items)
@@ -31,7 +31,7 @@ namespace Rendazo.Kontoticker.Tests
         }
 
         /// <summary>Hands a window message from MeinGeld on as the window hook of the App does, and works off the queue.</summary>
-        public static void ReceiveFromMg(CommandsForCommunication command)
+        internal static void ReceiveFromMg(CommandsForCommunication command)
         {
             var start = Start;
             WindowMessageCommands.ReceiveMessageCommand.Execute(new WindowMessageParams(1u, KontotickerConstants.WindowMessages, new IntPtr((int)command), new IntPtr((int)DirectionForCommunication.FromMgToKontoticker)));
