@@ -152,15 +152,20 @@ namespace Rendazo.Kontoticker.Tests
             var mails = Mails.Length;
 
             QueryAll();
+            // read before the mail goes: with BenachrichtigungFuerNeue it is left out
+            einstellungen.BenachrichtigungFuerNeue = true;
+            var gehalt = Konto.Buchungen.First();
+            gehalt.Gelesen = true;
+            ((KontoTickerData)KontoTickerData.Instance).UpdateBuchungGelesen(gehalt, false);
             WaitFor(() => Mails.Length > mails);
 
             var mail = File.ReadAllText(Mails.Last());
             Assert.Contains("Subject: Kontoticker: Neue Umsätze", mail);
-            Assert.Contains("Gehalt", mail);
+            Assert.DoesNotContain("Gehalt", mail);
             Assert.Contains("Beitrag", mail);
             Assert.DoesNotContain("klein", mail);
             Assert.Contains("Endsaldo vom", mail);
-            Assert.Equal(new[] { true, false, true, false }, Konto.Buchungen.Select(b => b.MailWasSend));
+            Assert.Equal(new[] { false, false, true, false }, Konto.Buchungen.Select(b => b.MailWasSend));
         }
 
         [Fact]
