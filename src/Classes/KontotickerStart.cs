@@ -102,6 +102,9 @@ namespace Rendazo.Kontoticker.Classes
                     case FileOpenResult.InvalidVersion:
                         _bubbleMessageProvider.SendMessage("Die Daten wurden mit einer neueren Programmversion gespeichert und können nicht gelesen werden.", BalloonIcon.Error);
                         return false;
+                    case FileOpenResult.Locked:
+                        _bubbleMessageProvider.SendMessage("Die Daten werden gerade von einem anderen Programm benutzt.", BalloonIcon.Error);
+                        return false;
                     default:
                         KontoTickerData.DropInstance();
                         _persistentData.DeleteDataFile(true, out var copyFileName);
