@@ -275,6 +275,37 @@ namespace Rendazo.Kontoticker.Tests
             Assert.DoesNotContain(runs, r => r.IsSingleParameter);
         }
 
+        [Fact]
+        public void TheSchedulerBeginsTheNextParameterOnlyWhenTheLastHasReturned()
+        {
+            var command = new RestartingCommand();
+            SchedulerService.Instance.AddCommand<RestartingCommand>(command, 0, 0, new object[] { "a", "b" });
+
+            SchedulerService.Instance.Start(command);
+            WaitFor(() => command.Runs >= 3);
+            SchedulerService.Instance.RemoveCommand<RestartingCommand>(command);
+
+            Assert.False(command.Overlapped);
+        }
+
+        /// <summary>Starts itself again and then goes on working, as UmsatzabfrageTriggerCommand's finally does.</summary>
+        private class RestartingCommand : ITriggerCommand
+        {
+            private int _running;
+
+            public int Runs;
+            public bool Overlapped;
+
+            public void Execute(object sender, TriggerCommandEventArgs args)
+            {
+                Overlapped |= Interlocked.Increment(ref _running) > 1;
+                SchedulerService.Instance.Start(this);
+                Thread.Sleep(200);
+                Interlocked.Decrement(ref _running);
+                Interlocked.Increment(ref Runs);
+            }
+        }
+
         private class RecordingCommand : ITriggerCommand
         {
             private readonly System.Collections.Generic.List<TriggerCommandEventArgs> _runs;

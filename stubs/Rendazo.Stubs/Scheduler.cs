@@ -1,5 +1,5 @@
 // Stand-in for Rendazo.Utils' scheduler: each command runs every interval once for each of its
-// parameters, one after another with a pause between them; with auto-stop it stops itself before each run.
+// parameters, one after another with a pause between them, never over each other; with auto-stop it stops itself before each run.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -160,7 +160,10 @@ namespace Rendazo.Utils.Classes
                     Start(data.Command);
                 }
             }
-            data.Command.Execute(this, new TriggerCommandEventArgs(parameter, index == data.Parameters.Length - 1, data.Parameters.Length == 1));
+            lock (data) // a command's next trigger waits until its last Execute has returned
+            {
+                data.Command.Execute(this, new TriggerCommandEventArgs(parameter, index == data.Parameters.Length - 1, data.Parameters.Length == 1));
+            }
         }
 
         public void Dispose()
