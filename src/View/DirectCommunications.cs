@@ -14,6 +14,8 @@ namespace Rendazo.Kontoticker.Classes
         const string MeinGeldCommFileName = "__MG";
         const int MaxNumberOfReadRetries = 3;
         const int MaxNumberOfWriteRetries = 3;
+        // hinter dem Dateiende gesperrt, solange der Partner läuft: so sehen es auch andere Prozesse, Leser stört es nicht
+        const long PartnerLockPosition = int.MaxValue;
 
         Exception _lastException;
         Int32 _lastExceptionCount;
@@ -24,7 +26,7 @@ namespace Rendazo.Kontoticker.Classes
         {
             string filePath = KontoTickerFilesUtils.MakeFileName(isKontoticker ? MeinGeldCommFileName : KontoTickerCommFileName, "$$$");
             //versuchen übergebliebene temporäre Dateien zu löschen
-            try { new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose).Dispose(); } catch { }
+            try { using (var file = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { file.Lock(PartnerLockPosition, 1); } File.Delete(filePath); } catch { }
 
             int retries = MaxNumberOfReadRetries;
             bool processed = false;
@@ -132,6 +134,7 @@ namespace Rendazo.Kontoticker.Classes
                     }
 
                     _writeFileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+                    _writeFileStream.Lock(PartnerLockPosition, 1);
                     break;
                 }
                 catch (IOException)//wenn die Datei noch nicht zugegriffen werden kann

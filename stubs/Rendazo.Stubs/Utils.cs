@@ -108,7 +108,7 @@ namespace Rendazo.Utils.Classes
             try
             {
                 var process = Process.GetProcessById(id);
-                if (string.Equals(process.ProcessName, name, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(ProgramName(process), name, StringComparison.OrdinalIgnoreCase))
                 {
                     process.Kill();
                 }
@@ -117,6 +117,17 @@ namespace Rendazo.Utils.Classes
             {
                 DefaultLogging.Log(ex);
             }
+        }
+
+        /// <summary>A program that Mono hosts shows as mono-sgen to other processes: its command line names it.</summary>
+        private static string ProgramName(Process process)
+        {
+            var commandLine = $"/proc/{process.Id}/cmdline";
+            if (!process.ProcessName.StartsWith("mono", StringComparison.OrdinalIgnoreCase) || !File.Exists(commandLine))
+            {
+                return process.ProcessName;
+            }
+            return Path.GetFileNameWithoutExtension(File.ReadAllText(commandLine).Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-")));
         }
 
         public static int CompareProgramVersions(string version, string otherVersion)
