@@ -28,6 +28,7 @@ namespace Rendazo.Kontoticker.Tests
         public void SavedDataLoadsBackIntoAFreshInstance()
         {
             var konto = AddKontoWithData();
+            KontoTickerData.Instance.UpdateMessage(new Message(null, "Allgemein"));
             using (var file = new KontotickerPersistentData("RoundTrip", "test_mutex", 0, 0))
             {
                 Assert.True(file.SaveData(KontoTickerData.Instance, "geheim"));
@@ -43,8 +44,9 @@ namespace Rendazo.Kontoticker.Tests
             var buchung = loaded.Buchungen.Single();
             Assert.Equal(12.5m, buchung.Betrag);
             Assert.Equal("Bäcker", buchung.Empfaenger);
-            var message = KontoTickerData.Instance.GetMessagesClone().Single();
+            var message = KontoTickerData.Instance.GetMessagesClone().Single(m => m.Account != null);
             Assert.Equal("Bank antwortet nicht", message.Text);
+            Assert.Equal("Allgemein", KontoTickerData.Instance.GetMessagesClone().Single(m => m.Account == null).Text);
             Assert.Equal(konto.Ident, message.Account.Ident);
             Assert.Equal("1 Meldung", loaded.Meldungstext);
         }

@@ -129,12 +129,18 @@ namespace Rendazo.Kontoticker.Tests
 
             Assert.Equal(mails + 2, Mails.Length);
 
+            KontoTickerData.Instance.UpdateMessage(new Message(null, "Allgemein"));
             WriteBankFile("2026-12-01;100.00;Arbeitgeber;Gehalt");
             QueryAll();
 
-            Assert.Empty(KontoTickerData.Instance.GetMessagesClone());
+            Assert.Equal("Allgemein", KontoTickerData.Instance.GetMessagesClone().Single().Text);
             Assert.Equal(string.Empty, Konto.Meldungstext);
             Assert.Contains("Subject: Kontoticker: Fehler behoben", File.ReadAllText(Mails.Last()));
+
+            WriteBankFile("2026-12-01;100.00;Arbeitgeber;Gehalt", "2026-12-02;-20.50;Bäcker;Brötchen");
+            QueryAll();
+
+            Assert.Equal(2, Konto.Buchungen.Count);
         }
 
         [Fact]

@@ -129,7 +129,7 @@ namespace Rendazo.Kontoticker.Classes.Data
             writer.Write(streamVersion, TagConstants.Version);
             writer.WriteGroupStart(TagConstants.GroupName);
             writer.Write(Text, TagConstants.Text);
-            writer.Write(Account.Ident, TagConstants.AccountIdent);
+            writer.Write(Account?.Ident ?? AccountIdent, TagConstants.AccountIdent);
             writer.Write(Count, TagConstants.Count);
             writer.Write(FirstOccur, TagConstants.FirstOccur);
             writer.Write(LastOccur, TagConstants.LastOccur);

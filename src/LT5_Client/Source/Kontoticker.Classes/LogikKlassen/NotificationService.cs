@@ -136,7 +136,7 @@ namespace Rendazo.Kontoticker.Classes
 
             if (errorOccured == false)
             {
-                if (messages.Any(m => m.Account.Ident == konto.Ident))
+                if (messages.Any(m => m.Account?.Ident == konto.Ident))
                 {
                     //Jetzt Meldung löschen
 
