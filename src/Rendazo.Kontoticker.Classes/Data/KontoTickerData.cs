@@ -978,9 +978,17 @@ namespace Rendazo.Kontoticker.Classes.Data
 
     public void ArchiveOutDatedData(DateTime stichTag)
     {
-      foreach (var konto in Konten)
+      WriteLock();
+      try
       {
-        konto.ArchiveOutDatedData(stichTag);
+        foreach (var konto in Konten)
+        {
+          konto.ArchiveOutDatedData(stichTag);
+        }
+      }
+      finally
+      {
+        WriteUnlock();
       }
     }
 
