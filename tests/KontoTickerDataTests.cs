@@ -79,6 +79,7 @@ namespace Rendazo.Kontoticker.Tests
 
                 file.SaveData(new Written(w => w.Write("kaputt", "Version")), "geheim");
                 Assert.Equal(FileOpenResult.DataCorrupt, file.LoadData(KontoTickerData.Instance, "geheim"));
+                Assert.Equal(FileOpenResult.DataCorrupt, file.LoadData(new MeinGeldData(), "geheim"));
 
                 file.SaveData(new Written(w =>
                 {

@@ -57,6 +57,7 @@ namespace Rendazo.Kontoticker.Classes.Data
             catch (Exception e)
             {
                 KontotickerLogging.Log(e);
+                throw;
             }
         }
 
@@ -73,6 +74,7 @@ namespace Rendazo.Kontoticker.Classes.Data
             catch (Exception e)
             {
                 KontotickerLogging.Log(e);
+                throw;
             }
         }
         #endregion
