@@ -23,6 +23,8 @@ namespace Rendazo.Kontoticker.Tests
 
         public List<string> Mails { get; } = new List<string>();
 
+        public bool TlsAsked { get; private set; }
+
         private void Run()
         {
             try
@@ -48,6 +50,12 @@ namespace Rendazo.Kontoticker.Tests
                             {
                                 Mails.Add(data.ToString());
                                 data = null;
+                            }
+                            else if (line.StartsWith("STARTTLS"))
+                            {
+                                TlsAsked = true;
+                                writer.WriteLine("454 TLS not available");
+                                continue;
                             }
                             else if (line.StartsWith("DATA"))
                             {

@@ -193,6 +193,15 @@ namespace Rendazo.Kontoticker.Tests
                 Assert.Contains("Subject: Kontoticker: Fehler bei der Umsatzabfrage", server.Mails[0]);
                 Assert.Contains("kunde@example.org", server.Mails[0]);
                 Assert.Equal(mails, Mails.Length);
+
+                // with a user name the mail goes only over TLS
+                einstellungen.FuerJedeWiederholung = true;
+                einstellungen.SmtpUsername = "kunde";
+                einstellungen.SmtpPassword = "geheim";
+                QueryAll();
+                WaitFor(() => server.TlsAsked);
+
+                Assert.Single(server.Mails);
             }
         }
 

@@ -74,6 +74,7 @@ namespace Rendazo.Kontoticker.Classes.Services
                         if (!string.IsNullOrEmpty(_einstellungen.SmtpUsername))
                         {
                             client.Credentials = new NetworkCredential(_einstellungen.SmtpUsername, _einstellungen.SmtpPassword);
+                            client.EnableSsl = true;
                         }
                         client.Send(_einstellungen.EmailAdresse, _einstellungen.EmailAdresse, subject, body);
                     }
