@@ -163,9 +163,10 @@ namespace Rendazo.Kontoticker.Tests
             var gehalt = Konto.Buchungen.First();
             gehalt.Gelesen = true;
             ((KontoTickerData)KontoTickerData.Instance).UpdateBuchungGelesen(gehalt, false);
-            WaitFor(() => Mails.Length > mails);
+            WaitFor(() => Konto.Buchungen.Any(b => b.MailWasSend));
 
             var mail = File.ReadAllText(Mails.Last());
+            Assert.Equal(mails + 1, Mails.Length);
             Assert.Contains("Subject: Kontoticker: Neue Umsätze", mail);
             Assert.DoesNotContain("Gehalt", mail);
             Assert.Contains("Beitrag", mail);
