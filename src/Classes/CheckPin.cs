@@ -11,15 +11,15 @@ namespace Rendazo.Kontoticker.Classes
         public static bool CheckPins()
         {
             var kontakte = Data.KontoTickerData.Instance.GetKontakteClone();
-            var ok = kontakte.Any(k => k.PinDisabled);
+            var pinGesperrt = kontakte.Any(k => k.PinDisabled);
             var pinFehlt = kontakte.Any(k => string.IsNullOrWhiteSpace(k.Pin));
-            if (pinFehlt || ok)
+            if (pinFehlt || pinGesperrt)
             {
                 var msgProvider = new BubbleMessageProvider(KontotickerConstants.Titel);
 
                 if (pinFehlt)
                 {
-                    if (ok)
+                    if (pinGesperrt)
                     {
                         msgProvider.SendMessage(
                             "Bitte entsperren Sie PINs und tragen fehlende PINs auf der Karteikarte \"Konten\" ein.",

@@ -23,13 +23,13 @@ namespace Rendazo.Kontoticker.Classes
 
         public void Send()
         {
-            TimeSpan intervalInSeconds = !_einstellungen.BenachrichtigungFuerNeue ? TimeSpan.FromSeconds(5) : TimeSpan.FromMinutes(2);
+            TimeSpan interval = !_einstellungen.BenachrichtigungFuerNeue ? TimeSpan.FromSeconds(5) : TimeSpan.FromMinutes(2);
             DispatcherTimer sendTransactionMailTimer = new DispatcherTimer
             {
-                Interval = intervalInSeconds
+                Interval = interval
             };
             sendTransactionMailTimer.Tick += OnSendTransactionTimer_Tick;
-            KontotickerLogging.Log(Utils.Interfaces.RendazoLoggingCategory.Trace, string.Format(CultureInfo.InvariantCulture, "E-Mail-Versand wird geprüft in {0} Sek.", intervalInSeconds.TotalSeconds));
+            KontotickerLogging.Log(Utils.Interfaces.RendazoLoggingCategory.Trace, string.Format(CultureInfo.InvariantCulture, "E-Mail-Versand wird geprüft in {0} Sek.", interval.TotalSeconds));
             sendTransactionMailTimer.Start();
         }
 
@@ -140,8 +140,8 @@ namespace Rendazo.Kontoticker.Classes
                 {
                     //Jetzt Meldung löschen
 
-                    IMessage scheduleMessage2  = new Message(konto, string.Empty);
-                    CheckErrorNotification(scheduleMessage2, true);
+                    IMessage resolvedMessage = new Message(konto, string.Empty);
+                    CheckErrorNotification(resolvedMessage, true);
                     KontoTickerData.Instance.ClearMessages(konto);
                 }
             }

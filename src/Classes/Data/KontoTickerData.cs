@@ -1111,7 +1111,7 @@ namespace Rendazo.Kontoticker.Classes.Data
     }
     #endregion
 
-    #region Dip.Dispose
+    #region Dispose
     private bool _disposed;
 
     protected virtual void Dispose(bool disposing)
@@ -1207,8 +1207,8 @@ namespace Rendazo.Kontoticker.Classes.Data
 
     private void SynchronizeAccountFromMg(IKontoTickerKonto konto)
     {
-      var ktKontoFromMg = Konten.FirstOrDefault(k => k.Ident == konto.Ident);
-      if (ktKontoFromMg == null)
+      var ktKonto = Konten.FirstOrDefault(k => k.Ident == konto.Ident);
+      if (ktKonto == null)
       {
         if (konto.IsActive)
         {
@@ -1217,42 +1217,42 @@ namespace Rendazo.Kontoticker.Classes.Data
         return;
       }
 
-      ktKontoFromMg.BLZ = konto.BLZ;
-      ktKontoFromMg.Bankname = konto.Bankname;
-      ktKontoFromMg.Kontonummer = konto.Kontonummer;
-      ktKontoFromMg.Kontoname = konto.Kontoname;
-      ktKontoFromMg.WaehrungSymbol = konto.WaehrungSymbol;
-      ktKontoFromMg.Abgleichverfahren = konto.Abgleichverfahren;
-      ktKontoFromMg.Zugang = konto.Zugang;
-      if (string.IsNullOrEmpty(ktKontoFromMg.KontaktID))
-        ktKontoFromMg.KontaktID = konto.KontaktID;
-      ktKontoFromMg.HBCIUnterkonto = konto.HBCIUnterkonto;
-      ktKontoFromMg.HBCIName = konto.HBCIName;
-      ktKontoFromMg.Waehrungskuerzel = konto.Waehrungskuerzel;
-      ktKontoFromMg.KontotypID = konto.KontotypID;
-      ktKontoFromMg.Kontotyp = konto.Kontotyp;
+      ktKonto.BLZ = konto.BLZ;
+      ktKonto.Bankname = konto.Bankname;
+      ktKonto.Kontonummer = konto.Kontonummer;
+      ktKonto.Kontoname = konto.Kontoname;
+      ktKonto.WaehrungSymbol = konto.WaehrungSymbol;
+      ktKonto.Abgleichverfahren = konto.Abgleichverfahren;
+      ktKonto.Zugang = konto.Zugang;
+      if (string.IsNullOrEmpty(ktKonto.KontaktID))
+        ktKonto.KontaktID = konto.KontaktID;
+      ktKonto.HBCIUnterkonto = konto.HBCIUnterkonto;
+      ktKonto.HBCIName = konto.HBCIName;
+      ktKonto.Waehrungskuerzel = konto.Waehrungskuerzel;
+      ktKonto.KontotypID = konto.KontotypID;
+      ktKonto.Kontotyp = konto.Kontotyp;
 
-      var letzteAktualisierungAmGeaendert = konto.LetzteAktualisierungAm > ktKontoFromMg.LetzteAktualisierungAm;
+      var letzteAktualisierungAmGeaendert = konto.LetzteAktualisierungAm > ktKonto.LetzteAktualisierungAm;
       if (letzteAktualisierungAmGeaendert)
       {
-        ktKontoFromMg.LetzteAktualisierungAm = konto.LetzteAktualisierungAm;
+        ktKonto.LetzteAktualisierungAm = konto.LetzteAktualisierungAm;
       }
 
-      if (konto.Grenztag > ktKontoFromMg.Grenztag || konto.LUAbfrage > ktKontoFromMg.LUAbfrage ||
+      if (konto.Grenztag > ktKonto.Grenztag || konto.LUAbfrage > ktKonto.LUAbfrage ||
           // wenn die Daten nachtraeglich geaendert werden, muss die LUAbfrage geaendert werden
           (letzteAktualisierungAmGeaendert &&
-           (konto.Grenztag == ktKontoFromMg.Grenztag || konto.LUAbfrage == ktKontoFromMg.LUAbfrage)))
+           (konto.Grenztag == ktKonto.Grenztag || konto.LUAbfrage == ktKonto.LUAbfrage)))
       {
-        ktKontoFromMg.LUAbfrage = konto.LUAbfrage;
-        ktKontoFromMg.Grenztag = konto.Grenztag;
-        ktKontoFromMg.Blob = konto.Blob;
-        ktKontoFromMg.SaldoVom = konto.SaldoVom;
-        ktKontoFromMg.Endsaldo = konto.Endsaldo;
+        ktKonto.LUAbfrage = konto.LUAbfrage;
+        ktKonto.Grenztag = konto.Grenztag;
+        ktKonto.Blob = konto.Blob;
+        ktKonto.SaldoVom = konto.SaldoVom;
+        ktKonto.Endsaldo = konto.Endsaldo;
       }
 
       if (konto.IstAusgesetzt)
       {
-        ktKontoFromMg.IstAusgesetzt = konto.IstAusgesetzt;
+        ktKonto.IstAusgesetzt = konto.IstAusgesetzt;
       }
     }
   }

@@ -178,10 +178,10 @@ namespace Rendazo.Kontoticker.Classes.Data
 				return false; // migration has already been performed
 			}
 
-			foreach (IContact cntct in Rendazo.MeinGeld.LetsTrade.Contracts.LetsTradeApp.Instance.GetAdapter().ExecuteTechDbConversion())
+			foreach (IContact contact in Rendazo.MeinGeld.LetsTrade.Contracts.LetsTradeApp.Instance.GetAdapter().ExecuteTechDbConversion())
 			{
-				GetOrCreate(cntct.ContactId).KontaktData = cntct.Blob;
-				((IDisposable)cntct).Dispose();
+				GetOrCreate(contact.ContactId).KontaktData = contact.Blob;
+				((IDisposable)contact).Dispose();
 			}
 
 			return true;

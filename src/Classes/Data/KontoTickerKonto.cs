@@ -192,10 +192,10 @@ namespace Rendazo.Kontoticker.Classes.Data
                         }
                         break;
                     case BookingAction.Delete:
-                        IKontoTickerBuchung existingBuchung2 = Buchungen.Find(i => i.Hash == buchung.Hash);
-                        if (existingBuchung2 != null)
+                        IKontoTickerBuchung buchungToDelete = Buchungen.Find(i => i.Hash == buchung.Hash);
+                        if (buchungToDelete != null)
                         {
-                            Buchungen.Remove(existingBuchung2);
+                            Buchungen.Remove(buchungToDelete);
                         }
                         break;
                 }

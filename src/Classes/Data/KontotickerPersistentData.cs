@@ -566,8 +566,8 @@ namespace Rendazo.Kontoticker.Classes.Data
             {
                 return;
             }
-            var seconds = DateTime.Now - lastBackup;
-            if ((MinutesBetweenBackups > 0) && (seconds.TotalMinutes >= MinutesBetweenBackups))
+            var sinceLastBackup = DateTime.Now - lastBackup;
+            if ((MinutesBetweenBackups > 0) && (sinceLastBackup.TotalMinutes >= MinutesBetweenBackups))
             {
                 if (File.Exists(filename))
                 {

@@ -28,9 +28,9 @@ namespace Rendazo.Kontoticker.Classes.FileCommands
                     return;
 
                 KontoTickerUtils tickerUtils = new KontoTickerUtils();
-                var allCommunicationData = KontoTickerData.Instance.GetKontenClone(false);
+                var ktKonten = KontoTickerData.Instance.GetKontenClone(false);
                 var receivedkonten = MeinGeldNachricht.Data.DataOfType<IKontoTickerKonto>().ToList();
-                var kontenToDelete = tickerUtils.GetSameAccounts(allCommunicationData, receivedkonten);
+                var kontenToDelete = tickerUtils.GetSameAccounts(ktKonten, receivedkonten);
                 tickerUtils.DeleteAccountsThatAreNotActive(kontenToDelete, KontoTickerData.Instance);
 
                 var kontakte = MeinGeldNachricht.Data.DataOfType<IKontoTickerKontakt>();
