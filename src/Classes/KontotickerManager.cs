@@ -290,8 +290,8 @@ namespace Rendazo.Kontoticker.Classes
 
         private void ReceiveMessageExecute(WindowMessageParams o)
         {
-            var direction = (DirectionForCommunication)(int)(IntPtr)o.LParam;
-            var command = (CommandsForCommunication)(int)(IntPtr)o.WParam;
+            var direction = (DirectionForCommunication)(int)o.LParam;
+            var command = (CommandsForCommunication)(int)o.WParam;
             var valid = CheckIfCommandIsValid(direction, command);
             if (MeinGeldKonstanten.KtSpecLog)
             {

@@ -181,7 +181,7 @@ namespace Rendazo.Kontoticker.Classes.Data
 			foreach (IContact contact in Rendazo.MeinGeld.LetsTrade.Contracts.LetsTradeApp.Instance.GetAdapter().ExecuteTechDbConversion())
 			{
 				GetOrCreate(contact.ContactId).KontaktData = contact.Blob;
-				((IDisposable)contact).Dispose();
+				contact.Dispose();
 			}
 
 			return true;
@@ -235,7 +235,7 @@ namespace Rendazo.Kontoticker.Classes.Data
 			writer.Write(Count, TagConstants.Anzahl);
 			foreach (IKontoTickerKontakt kontakt in _kontakte)
 			{
-				((IStreamWriterReaderSerializable)kontakt).Serialize(writer);
+				kontakt.Serialize(writer);
 			}
 
 			writer.WriteGroupEnd();

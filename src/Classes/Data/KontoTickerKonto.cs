@@ -102,15 +102,15 @@ namespace Rendazo.Kontoticker.Classes.Data
             {
                 foreach (var buchung in Buchungen.OfType<KontoTickerBuchung>())
                 {
-                    clone.Buchungen.Add((IKontoTickerBuchung)buchung.MemberwiseClone());
+                    clone.Buchungen.Add(buchung.MemberwiseClone());
                 }
                 foreach (var response in LtResponseList.OfType<KontoTickerLtResponse>())
                 {
-                    clone.LtResponseList.Add((IKontoTickerLtResponse)response.MemberwiseClone());
+                    clone.LtResponseList.Add(response.MemberwiseClone());
                 }
                 foreach (var response in LtBestandsabfrageList.OfType<KontoTickerLtBestandsabfrage>())
                 {
-                    clone.LtBestandsabfrageList.Add((IKontoTickerLtBestandabfrage)response.MemberwiseClone());
+                    clone.LtBestandsabfrageList.Add(response.MemberwiseClone());
                 }
             }
             return clone;

@@ -518,8 +518,7 @@ namespace Rendazo.Kontoticker.Classes.Data
 
         private byte[] EncryptBuffer(MemoryStream zippedStream)
         {
-            var encryptedBytes = SimpleEncryption.ExecuteArray(zippedStream.GetBuffer());
-            return encryptedBytes;
+            return SimpleEncryption.ExecuteArray(zippedStream.GetBuffer());
         }
 
         private bool SaveXml(IStreamWriterReaderSerializable data)
