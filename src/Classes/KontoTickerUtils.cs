@@ -143,7 +143,7 @@ namespace Rendazo.Kontoticker.Classes
               Utils.Classes.Registry.Registry reg = new Utils.Classes.Registry.Registry();
               if (string.IsNullOrEmpty(titel))
                 titel = KontotickerConstants.Titel;
-              return reg.CheckIfValueExist(@"Software\Microsoft\Windows\CurrentVersion\Run", titel, "Kontoticker");
+              return reg.CheckIfValueExist(KontotickerConstants.RegPath, titel, KontotickerConstants.KontotickerName);
             }
             catch (Exception ex)
             {
@@ -166,7 +166,7 @@ namespace Rendazo.Kontoticker.Classes
             if (string.IsNullOrEmpty(titel))
               titel = KontotickerConstants.Titel;
             String path = Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location;
-            reg.RegisterSubKeyForProduct("Kontoticker", titel, path, @"Software\Microsoft\Windows\CurrentVersion\Run", "--FromReg");
+            reg.RegisterSubKeyForProduct(KontotickerConstants.KontotickerName, titel, path, KontotickerConstants.RegPath, KontotickerConstants.FromRegCommandLineArg);
           }
           catch (Exception ex)
           {
@@ -186,7 +186,7 @@ namespace Rendazo.Kontoticker.Classes
             Utils.Classes.Registry.Registry reg = new Utils.Classes.Registry.Registry();
             if (string.IsNullOrEmpty(titel))
               titel = KontotickerConstants.Titel;
-            reg.RegisterDeleteSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", titel, "Kontoticker");
+            reg.RegisterDeleteSubKey(KontotickerConstants.RegPath, titel, KontotickerConstants.KontotickerName);
           }
           catch (Exception ex)
           {

@@ -50,8 +50,8 @@ namespace Rendazo.Kontoticker.Classes
 
         public void AddMgFileOpenedToQueue()
         {
-            var cMessage = new WindowMessageParams(1u, "KontoTicker communicationmessages",
-        new IntPtr(17), new IntPtr(1));
+            var cMessage = new WindowMessageParams(1u, KontotickerConstants.WindowMessages,
+        new IntPtr((int)CommandsForCommunication.MgFileOpened), new IntPtr((int)DirectionForCommunication.FromKontotickerToMg));
             AddToQueue(cMessage);
         }
 
@@ -264,7 +264,7 @@ namespace Rendazo.Kontoticker.Classes
                 string resultText;
                 UIntPtr result = Utils.Classes.WindowMessages.SendMessage(
                     windowHandle,
-                    "KontoTicker communicationmessages",
+                    KontotickerConstants.WindowMessages,
                     new UIntPtr((uint)command),
                     new IntPtr((long)direction),
                     out toHandle,

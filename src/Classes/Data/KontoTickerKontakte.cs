@@ -173,7 +173,7 @@ namespace Rendazo.Kontoticker.Classes.Data
 		/// <returns>Flag indicating whether a migration was performed or not.</returns>
 		public bool MigrateContacts()
 		{
-			if (_readVersion >= 2)
+			if (_readVersion >= Lt5Version)
 			{
 				return false; // migration has already been performed
 			}
