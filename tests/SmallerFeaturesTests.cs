@@ -11,7 +11,7 @@ using static Rendazo.Kontoticker.Tests.StartTests;
 
 namespace Rendazo.Kontoticker.Tests
 {
-    public class SmallJobsTests : TestBase
+    public class SmallerFeaturesTests : TestBase
     {
         private static IKontoTickerKonto KtKonto(string kontonummer) => KontoTickerData.Instance.GetKontenClone(true).Single(k => k.Kontonummer == kontonummer);
 
@@ -176,7 +176,7 @@ namespace Rendazo.Kontoticker.Tests
             Assert.Contains("public const string GroupName = \"Beispiel\";", code);
             Assert.Contains("Name = reader.ReadString(TagConstants.Name);", code);
             Assert.Contains("Datum = reader.ReadDateTime(TagConstants.Datum);", code);
-            Assert.Contains("Farbe = (Rendazo.Kontoticker.Tests.SmallJobsTests+Farbe)reader.ReadInt32(TagConstants.Farbe);", code);
+            Assert.Contains("Farbe = (Rendazo.Kontoticker.Tests.SmallerFeaturesTests+Farbe)reader.ReadInt32(TagConstants.Farbe);", code);
             Assert.Contains("writer.Write((Int32)Anzahl, TagConstants.Anzahl);", code);
             Assert.Contains("writer.Write((Int32)Farbe, TagConstants.Farbe);", code);
             Assert.DoesNotContain("Nur", code);
