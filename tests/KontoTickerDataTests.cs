@@ -6,6 +6,7 @@ using Rendazo.Banking.Adapter.Interfaces;
 using Rendazo.Kontoticker.Classes;
 using Rendazo.Kontoticker.Classes.Data;
 using Rendazo.Kontoticker.Interfaces;
+using Rendazo.Utils.Classes.Encryption;
 using Rendazo.Utils.Classes.StreamWriterReader;
 using Xunit;
 
@@ -35,6 +36,8 @@ namespace Rendazo.Kontoticker.Tests
                 KontoTickerData.DropInstance();
                 Assert.Equal(FileOpenResult.Ok, file.LoadData(KontoTickerData.Instance, "geheim"));
             }
+            var zip = SimpleEncryption.ExecuteArray(File.ReadAllBytes(KontoTickerFilesUtils.MakeFileName("RoundTrip", "z")));
+            Assert.Equal(new byte[] { 0x50, 0x4b, 5, 6 }, zip.Skip(zip.Length - 22).Take(4));
 
             var loaded = KontoTickerData.Instance.GetKontenClone(true).Single();
             Assert.Equal(konto.Ident, loaded.Ident);

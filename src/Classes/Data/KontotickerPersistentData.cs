@@ -518,7 +518,7 @@ namespace Rendazo.Kontoticker.Classes.Data
 
         private byte[] EncryptBuffer(MemoryStream zippedStream)
         {
-            return SimpleEncryption.ExecuteArray(zippedStream.GetBuffer());
+            return SimpleEncryption.ExecuteArray(zippedStream.ToArray());
         }
 
         private bool SaveXml(IStreamWriterReaderSerializable data)
