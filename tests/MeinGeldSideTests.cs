@@ -93,10 +93,11 @@ namespace Rendazo.Kontoticker.Tests
             var kontoticker = Process.Start("sleep", "60");
             try
             {
-                File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" >> " + calls + "\n");
-                Process.Start("chmod", "+x " + exe).WaitForExit();
                 AsMeinGeld(() =>
                 {
+                    Assert.False(KontoTickerController.StartKontoTicker());
+                    File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" >> " + calls + "\n");
+                    Process.Start("chmod", "+x " + exe).WaitForExit();
                     Assert.True(KontoTickerController.StartKontoTicker());
                     WaitFor(() => File.Exists(calls));
                     Assert.False(KontoTickerController.StartKontoTicker());

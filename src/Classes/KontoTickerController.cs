@@ -29,6 +29,7 @@ namespace Rendazo.Kontoticker.Classes
             }
             catch (Exception ex)
             {
+                _startedFromMg = false;
                 KontotickerLogging.Log(ex);
             }
             return false;
