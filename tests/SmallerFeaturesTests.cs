@@ -190,6 +190,8 @@ namespace Rendazo.Kontoticker.Tests
             Assert.Equal(CheckContactResult.KtContactNewer, ContactHelper.CompareContacts("K1;2026-01-01T10:00:00", "K1;2026-02-01T10:00:00"));
             Assert.Equal(CheckContactResult.NoMatch, ContactHelper.CompareContacts("K1;2026-01-01T10:00:00", "K2;2026-01-01T10:00:00"));
             Assert.Equal(CheckContactResult.Failed, ContactHelper.CompareContacts("kaputt", "K1;2026-01-01T10:00:00"));
+            var kontakte = new KontoTickerKontakte();
+            Assert.Same(kontakte.GetOrCreate("K1"), kontakte.GetKontakt("k1"));
         }
     }
 }
