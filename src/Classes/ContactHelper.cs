@@ -12,12 +12,11 @@ namespace Rendazo.Kontoticker.Classes
             try
             {
                 IMGGlobalAdapterInterface adapterInterface = LetsTradeApp.Instance.GetAdapter();
-                IContact mgContact = adapterInterface.GetContactByBlob(mgContactBlob);
-                IContact ktContact = adapterInterface.GetContactByBlob(ktContactBlob);
-                var result = (CheckContactResult) adapterInterface.CompareContacts(mgContact, ktContact);
-                mgContact.Dispose();
-                ktContact.Dispose();
-                return result;
+                using (IContact mgContact = adapterInterface.GetContactByBlob(mgContactBlob))
+                using (IContact ktContact = adapterInterface.GetContactByBlob(ktContactBlob))
+                {
+                    return (CheckContactResult) adapterInterface.CompareContacts(mgContact, ktContact);
+                }
             }
             catch (Exception)
             {
