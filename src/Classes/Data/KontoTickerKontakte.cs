@@ -150,7 +150,7 @@ namespace Rendazo.Kontoticker.Classes.Data
 		/// <returns>Kontoticker Kontakt, der noch keiner Konto zugeordnet ist</returns>
 		public IKontoTickerKontakt GetKontakt(string kontaktId)
 		{
-			var kontakt = _kontakte.FirstOrDefault(item => string.Equals(item.KontaktId, kontaktId, StringComparison.OrdinalIgnoreCase));
+			var kontakt = this[kontaktId];
 
 			if (kontakt is null)
 			{
